@@ -115,8 +115,8 @@ namespace RadioCombatSim
 
             if (botonDetectado != -1)
             {
-                if (_radioAsignando == 1) _pttRadio1 = botonDetectado;
-                if (_radioAsignando == 2) _pttRadio2 = botonDetectado;
+                if (radioId == 1) _pttRadio1 = botonDetectado;
+                if (radioId == 2) _pttRadio2 = botonDetectado;
                 txt.Text = $"Botón: {botonDetectado}";
             }
 
@@ -131,16 +131,17 @@ namespace RadioCombatSim
             _joystick = new Joystick(_directInput, devices[CmbJoystick.SelectedIndex].InstanceGuid);
             _joystick.Acquire();
             _escuchandoJoystick = true;
+            var joystick = _joystick;
 
             Task.Run(() =>
             {
                 bool estadoAnterior1 = false;
                 bool estadoAnterior2 = false;
 
-                while (_escuchandoJoystick)
+                while (_escuchandoJoystick && joystick == _joystick)
                 {
-                    _joystick.Poll();
-                    var state = _joystick.GetCurrentState();
+                    joystick.Poll();
+                    var state = joystick.GetCurrentState();
 
                     bool pttActivo1 = _pttRadio1 != -1 && state.Buttons[_pttRadio1];
                     bool pttActivo2 = _pttRadio2 != -1 && state.Buttons[_pttRadio2];
@@ -150,7 +151,7 @@ namespace RadioCombatSim
                     {
                         Dispatcher.Invoke(() => AbrirTransmision(1));
                     }
-                    else if (!pttActivo1 && estadoAnterior1)
+                    else if (!pttActivo1 && estadoAnterior1 && _radioActivaTx == 1)
                     {
                         Dispatcher.Invoke(() => CerrarTransmision());
                     }
@@ -160,7 +161,7 @@ namespace RadioCombatSim
                     {
                         Dispatcher.Invoke(() => AbrirTransmision(2));
                     }
-                    else if (!pttActivo2 && estadoAnterior2)
+                    else if (!pttActivo2 && estadoAnterior2 && _radioActivaTx == 2)
                     {
                         Dispatcher.Invoke(() => CerrarTransmision());
                     }
@@ -169,6 +170,7 @@ namespace RadioCombatSim
                     estadoAnterior2 = pttActivo2;
                     Thread.Sleep(10);
                 }
+                joystick.Unacquire(); joystick.Dispose();
             });
         }
 
@@ -191,8 +193,9 @@ namespace RadioCombatSim
 
         private async void BtnCrearSala_Click(object sender, RoutedEventArgs e)
         {
+            try { _udpClient = new UdpClient(PUERTO_RADIO); }
+            catch (SocketException) { MessageBox.Show($"No se puede abrir el puerto {PUERTO_RADIO}."); return; }
             _esServidor = true; _conectadoEnRed = true;
-            _udpClient = new UdpClient(PUERTO_RADIO);
             TxtStatus.Text = "Generando código...";
             TxtCodigoSala.Text = await GenerarCodigoSalaAsync();
 
@@ -208,6 +211,7 @@ namespace RadioCombatSim
                 string ip = Encoding.UTF8.GetString(Convert.FromBase64String(TxtCodigoSala.Text.Trim()));
                 _servidorEndPoint = new IPEndPoint(IPAddress.Parse(ip), PUERTO_RADIO);
                 _esServidor = false; _conectadoEnRed = true;
+                _udpClient?.Close();
                 _udpClient = new UdpClient(0);
                 byte[] data = Encoding.UTF8.GetBytes("HOLA");
                 _udpClient.Send(data, data.Length, _servidorEndPoint);
@@ -224,16 +228,17 @@ namespace RadioCombatSim
             Task.Run(() =>
             {
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                while (_conectadoEnRed)
+                var udp = _udpClient!;
+                while (_conectadoEnRed && udp == _udpClient)
                 {
                     try
                     {
-                        byte[] receivedData = _udpClient!.Receive(ref remoteEP);
+                        byte[] receivedData = udp.Receive(ref remoteEP);
 
                         // Reenviar a todos los demás clientes si soy servidor
                         if (_esServidor)
                         {
-                            if (!_clientesConectados.Contains(remoteEP)) _clientesConectados.Add(remoteEP);
+                            lock (_clientesConectados) if (!_clientesConectados.Contains(remoteEP)) _clientesConectados.Add(remoteEP);
 
                             foreach (var cliente in _clientesConectados)
                                 if (!cliente.Equals(remoteEP)) _udpClient.Send(receivedData, receivedData.Length, cliente);
@@ -335,7 +340,7 @@ namespace RadioCombatSim
                 packet[0] = canalDestino;
                 Buffer.BlockCopy(args.Buffer, 0, packet, 1, args.BytesRecorded);
 
-                if (_esServidor) foreach (var c in _clientesConectados) _udpClient!.Send(packet, packet.Length, c);
+                if (_esServidor) lock (_clientesConectados) foreach (var c in _clientesConectados) _udpClient!.Send(packet, packet.Length, c);
                 else _udpClient!.Send(packet, packet.Length, _servidorEndPoint);
             };
             waveIn.StartRecording();
@@ -353,7 +358,7 @@ namespace RadioCombatSim
 
             if (_conectadoEnRed)
             {
-                if (_esServidor) foreach (var c in _clientesConectados) _udpClient!.Send(finalPacket, finalPacket.Length, c);
+                if (_esServidor) lock (_clientesConectados) foreach (var c in _clientesConectados) _udpClient!.Send(finalPacket, finalPacket.Length, c);
                 else _udpClient!.Send(finalPacket, finalPacket.Length, _servidorEndPoint);
             }
 
