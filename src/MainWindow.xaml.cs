@@ -71,7 +71,7 @@ namespace RadioCombatSim
         {
             if (CmbJoystick.SelectedIndex == -1) return;
             btn.Content = "Calibrando...";
-            btn.Background = System.Windows.Media.Brushes.Gray;
+            btn.Background = Brushes.Gray;
             _modoAsignacion = true;
             _radioAsignando = radioId;
 
@@ -91,7 +91,7 @@ namespace RadioCombatSim
                     Thread.Sleep(10);
                 }
 
-                Dispatcher.Invoke(() => { btn.Content = "¡PULSA AHORA!"; btn.Background = System.Windows.Media.Brushes.Orange; });
+                Dispatcher.Invoke(() => { btn.Content = "¡PULSA AHORA!"; btn.Background = Brushes.Orange; });
 
                 while (_modoAsignacion)
                 {
@@ -121,7 +121,7 @@ namespace RadioCombatSim
             }
 
             btn.Content = $"Asignar PTT {radioId}";
-            btn.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(68, 68, 68));
+            btn.Background = new SolidColorBrush(Color.FromRgb(68, 68, 68));
         }
 
         private void IniciarEscuchaJoystick()
@@ -201,7 +201,7 @@ namespace RadioCombatSim
 
             PrepararAltavocesDuales();
             IniciarEscuchaRed(); IniciarEscuchaJoystick();
-            TxtStatus.Text = "SERVIDOR ACTIVO"; TxtStatus.Foreground = System.Windows.Media.Brushes.LightGreen;
+            TxtStatus.Text = "SERVIDOR ACTIVO"; TxtStatus.Foreground = Brushes.LightGreen;
         }
 
         private void BtnUnirseSala_Click(object sender, RoutedEventArgs e)
@@ -218,7 +218,7 @@ namespace RadioCombatSim
 
                 PrepararAltavocesDuales();
                 IniciarEscuchaRed(); IniciarEscuchaJoystick();
-                TxtStatus.Text = "CONECTADO A LA SALA"; TxtStatus.Foreground = System.Windows.Media.Brushes.LightSkyBlue;
+                TxtStatus.Text = "CONECTADO A LA SALA"; TxtStatus.Foreground = Brushes.LightSkyBlue;
             }
             catch { MessageBox.Show("Código inválido."); }
         }
@@ -371,9 +371,9 @@ namespace RadioCombatSim
         {
             if (!enRadio1 && !enRadio2) return;
 
-            var squelchWave = new NAudio.Wave.SampleProviders.SignalGenerator(16000, 1)
+            var squelchWave = new SignalGenerator(16000, 1)
             {
-                Type = NAudio.Wave.SampleProviders.SignalGeneratorType.White,
+                Type = SignalGeneratorType.White,
                 Gain = 0.2
             };
 
