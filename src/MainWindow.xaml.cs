@@ -19,7 +19,7 @@ namespace RadioCombatSim
 {
     public partial class MainWindow : Window
     {
-        // Motores de Audio (Ahora duplicados para Radio 1 y Radio 2)
+        // Motores de Audio (Radio 1 y Radio 2)
         private WaveInEvent? waveIn;
         private WaveOutEvent? waveOutR1, waveOutR2;
         private BufferedWaveProvider? bufferR1, bufferR2;
